@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using com.cydalix.adagent.utils;
 using Microsoft.Win32;
@@ -21,19 +20,18 @@ namespace com.cydalix.adagent.utils.tests
 
         public UtilitiesTests()
         {
-            RemoveApacheKey();
-            File.Delete(Utilities.GetLocationOfSettingsProperties());
+            RemoveApacheKeyAndSettingsFile();
         }
 
         public void Dispose()
         {
-            RemoveApacheKey();
-            File.Delete(Utilities.GetLocationOfSettingsProperties());
+            RemoveApacheKeyAndSettingsFile();
         }
 
-        private static void RemoveApacheKey()
+        private static void RemoveApacheKeyAndSettingsFile()
         {
             Registry.LocalMachine.DeleteSubKeyTree(APACHE_KEY, false);
+            File.Delete(Utilities.GetLocationOfSettingsProperties());
         }
 
         // Service names are lower case, as Mono's registry keeps them
