@@ -61,8 +61,10 @@ namespace com.cydalix.adagent.utils
             {
                 var split = l.Split(new[] { '=' }, 2);
                 // Each line is split at the first '=' only, so values may themselves contain '='.
-                // A line with no '=' (including a blank line) leaves split[1] out of range, and a
-                // key repeated in the file makes Add throw.
+                // A line with no '=' (a blank line or a comment, say) is skipped, and a key
+                // repeated in the file makes Add throw.
+                if (split.Length < 2)
+                    continue;
                 settings.Add(split[0], split[1]);   
             }
 

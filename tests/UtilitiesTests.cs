@@ -78,6 +78,17 @@ namespace com.cydalix.adagent.utils.tests
             Assert.Equal("a=b==", settings[Utilities.SECRET]);
         }
 
+        [Fact]
+        public void LoadSettings_SkipsBlankAndCommentLines()
+        {
+            WriteSettingsFile("# comment", "", Utilities.PORT + "=9443");
+
+            var settings = Utilities.LoadSettings();
+
+            Assert.Equal("9443", settings[Utilities.PORT]);
+            Assert.False(settings.ContainsKey("# comment"));
+        }
+
         // Find Tomcat
 
         [Fact]
