@@ -35,15 +35,15 @@ namespace com.cydalix.adagent.utils
         
         public static void SaveSettings(Dictionary<string, string> settings)
         {
-            var sb = new List<string>();
+            var lines = new List<string>();
             foreach (var kvp in settings)
             {
-                sb.Add(kvp.Key + "=" + kvp.Value);
+                lines.Add(kvp.Key + "=" + kvp.Value);
             }
 
             // The whole file is rewritten. The order follows dictionary enumeration, and keys not
             // present in settings are dropped.
-            File.WriteAllLines(GetLocationOfSettingsProperties(), sb.ToArray());
+            File.WriteAllLines(GetLocationOfSettingsProperties(), lines.ToArray());
         }
 
         /// <summary>
