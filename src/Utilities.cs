@@ -148,13 +148,13 @@ namespace com.cydalix.adagent.utils
         {
             path = "";
             service = "";
-            using(var keyBase = GetTomcatVersionRegistryKey(out var error))
+            using(var versionKey = GetTomcatVersionRegistryKey(out var error))
             {
-                    if (keyBase != null)
+                    if (versionKey != null)
                     {
-                        foreach (var registryService in keyBase.GetSubKeyNames())
+                        foreach (var registryService in versionKey.GetSubKeyNames())
                         {
-                            using (var serviceKey = keyBase.OpenSubKey(registryService))
+                            using (var serviceKey = versionKey.OpenSubKey(registryService))
                             {
                                 // The first service subkey that has an InstallPath value is taken.
                                 // Later services are never examined, even if they also have one.
@@ -170,7 +170,7 @@ namespace com.cydalix.adagent.utils
                         // On failure the path out parameter carries a reason text rather than a
                         // folder. The else branch of CheckSettings stores whatever is here under
                         // TOMCAT_FOLDER, so the saved setting can hold this message.
-                        path = keyBase.SubKeyCount == 0 ? "Unable to locate Tomcat service" : "No installation path found";
+                        path = versionKey.SubKeyCount == 0 ? "Unable to locate Tomcat service" : "No installation path found";
                     }
                     else
                     {
