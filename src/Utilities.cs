@@ -43,7 +43,7 @@ namespace com.cydalix.adagent.utils
 
             // The whole file is rewritten. The order follows dictionary enumeration, and keys not
             // present in settings are dropped.
-            File.WriteAllLines(GetLocationOfSettingsProperties(), lines.ToArray());
+            File.WriteAllLines(GetLocationOfSettingsProperties(), lines);
         }
 
         /// <summary>
